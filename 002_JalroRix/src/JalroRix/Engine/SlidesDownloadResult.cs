@@ -1,0 +1,11 @@
+using System.Collections.Concurrent;
+
+namespace JalroRix.Engine;
+
+/// <summary>
+/// Record equality compares Files by reference, not by its contents.
+/// </summary>
+internal sealed record SlidesDownloadResult(
+    int Downloaded,
+    int Available,
+    string[] Files);
