@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.IO;
 using JalroRix.Engine;
+using JalroRix.New;
 using Microsoft.Data.Sqlite;
 
 namespace ns1;
@@ -52,7 +53,7 @@ internal static class ModernHostOperations
         // Example: a highest number of 7 gives 8. With no teams, or only non-numeric numbers, it
         // gives 1.
         state.NextTeamNumber = Math.Max(1, max + 1);
-        state.EventVenueReady = !string.IsNullOrWhiteSpace(Class22.string_6) && !string.IsNullOrWhiteSpace(Class22.string_7);
+        state.EventVenueReady = !string.IsNullOrWhiteSpace(Class22.string_6) && !string.IsNullOrWhiteSpace(HostPreferencesStore.Current.SelectedVenue);
         return state;
     }
 
@@ -148,12 +149,12 @@ internal static class ModernHostOperations
             HostNames = PersistentHostSettings.GetHostNames(),
             EventNames = new[] { EventName },
             VenueNames = NormalizeNames((ns0.Class26.Settings.venue_name_text?.Cast<string>() ?? Array.Empty<string>())
-                .Append(Class22.string_7 ?? string.Empty)),
+                .Append(HostPreferencesStore.Current.SelectedVenue ?? string.Empty)),
             RegionNames = NormalizeNames((ns0.Class26.Settings.region_name_text?.Cast<string>() ?? Array.Empty<string>())
-                .Append(Class22.string_9 ?? string.Empty)),
+                .Append(HostPreferencesStore.Current.SelectedRegion ?? string.Empty)),
             SelectedEvent = EventName,
-            SelectedVenue = Class22.string_7 ?? string.Empty,
-            SelectedRegion = Class22.string_9 ?? string.Empty,
+            SelectedVenue = HostPreferencesStore.Current.SelectedVenue ?? string.Empty,
+            SelectedRegion = HostPreferencesStore.Current.SelectedRegion ?? string.Empty,
             SelectedHost = PersistentHostSettings.GetSelectedHost()
         };
     }
@@ -186,8 +187,6 @@ internal static class ModernHostOperations
         SaveCollection(ns0.Class26.Settings.venue_name_text, venues);
         SaveCollection(ns0.Class26.Settings.region_name_text, regions);
         Class22.string_6 = eventName;
-        Class22.string_7 = venueName;
-        Class22.string_9 = regionName;
         HostPreferencesStore.Current.SelectedVenue = venueName;
         HostPreferencesStore.Current.SelectedRegion = regionName;
         PersistentHostSettings.SaveHosts(hosts, hostName);
@@ -228,7 +227,7 @@ internal static class ModernHostOperations
         // A round counts as a bonus when its name says so, or when it is the live round and either
         // bonus flag is set.
         var isBonus = selected.Contains("Bonus", StringComparison.OrdinalIgnoreCase)
-            || isCurrentRound && (main.bool_12 || main.bool_4);
+            || isCurrentRound && (main.BonusQuestion || main.BonusScoring);
         var correctAnswer = string.Empty;
         var storedPointValue = 0;
         if (!isCurrentRound)
@@ -240,13 +239,13 @@ internal static class ModernHostOperations
         else
         {
             // The live answer is trimmed and upper-cased to match the stored A–D letters.
-            correctAnswer = (Class22.string_3 ?? string.Empty).Trim().ToUpperInvariant();
-            storedPointValue = Math.Max(0, Class22.int_1);
+            correctAnswer = (LegacyQuestion.CorrectLetter ?? string.Empty).Trim().ToUpperInvariant();
+            storedPointValue = Math.Max(0, LegacyQuestion.PointValue);
         }
-        // The live round always uses the current Class22.int_1 value. An earlier round uses its
+        // The live round always uses the current LegacyQuestion.PointValue value. An earlier round uses its
         // stored value when that is positive, and otherwise falls back to the round-number rule.
         var pointValue = isCurrentRound
-            ? Math.Max(0, Class22.int_1)
+            ? Math.Max(0, LegacyQuestion.PointValue)
             : storedPointValue > 0 ? storedPointValue : PointValueForRound(selected);
 
         var rows = new List<ScoreRow>();
@@ -314,7 +313,7 @@ internal static class ModernHostOperations
         {
             var isCurrentRound = string.Equals(request.RoundName, ResolveCurrentRoundName(main), StringComparison.OrdinalIgnoreCase);
             var correctAnswer = isCurrentRound
-                ? Class22.string_3 ?? string.Empty
+                ? LegacyQuestion.CorrectLetter ?? string.Empty
                 : QuestionStatsTracker.GetScoringDetails(request.RoundName).Item1;
             // When no answer was stored, it is inferred from earlier credited results for this
             // round. If that also finds nothing, rescoring is refused.
@@ -325,7 +324,7 @@ internal static class ModernHostOperations
 
             // Letters are compared ignoring case. A wrong letter scores 0 and is still recorded.
             var points = string.Equals(answer, correctAnswer, StringComparison.OrdinalIgnoreCase)
-                ? Math.Max(0, isCurrentRound ? Class22.int_1 : PointValueForRound(request.RoundName))
+                ? Math.Max(0, isCurrentRound ? LegacyQuestion.PointValue : PointValueForRound(request.RoundName))
                 : 0;
 
             // An existing row with an empty Answer is treated as a bonus-only row. The answer's
@@ -360,7 +359,7 @@ internal static class ModernHostOperations
         {
             var isCurrentRound = string.Equals(request.RoundName, ResolveCurrentRoundName(main), StringComparison.OrdinalIgnoreCase);
             var storedAnswer = (isCurrentRound
-                ? Class22.string_3 ?? string.Empty
+                ? LegacyQuestion.CorrectLetter ?? string.Empty
                 : QuestionStatsTracker.GetScoringDetails(request.RoundName).Item1)
                 .Trim().ToUpperInvariant();
             var answer = storedAnswer;
@@ -373,7 +372,7 @@ internal static class ModernHostOperations
             if (ResultExists(connection, roundId, request.TeamId))
                 throw new InvalidOperationException("A result has already been entered for this team. Use Clear before entering it again.");
 
-            var pointValue = Math.Max(0, isCurrentRound ? Class22.int_1 : PointValueForRound(request.RoundName));
+            var pointValue = Math.Max(0, isCurrentRound ? LegacyQuestion.PointValue : PointValueForRound(request.RoundName));
             // A wrong verdict deducts the full point value. Example: 15 points gives a score of
             // -15.
             var score = right ? pointValue : -pointValue;
@@ -623,8 +622,8 @@ internal static class ModernHostOperations
     internal static bool IsFinalAnteUpRound(Main main, string roundName)
     {
         return IsFinalAnteUpRound(roundName)
-            || IsFinalAnteUpRound(main.Label_round_mindgames.Text)
-            || ((Class22.int_2 == 4 || main.int_19 == 4) && (main.bool_12 || main.bool_4));
+            || IsFinalAnteUpRound(main.Label_round_dalvebex.Text)
+            || ((LegacyQuestion.Round == 4 || main.CurrentRound == 4) && (main.BonusQuestion || main.BonusScoring));
     }
 
     internal static string ApplyScoreCorrectionsAll(string json)
@@ -800,7 +799,7 @@ internal static class ModernHostOperations
 
     static bool IsTeamNameAllowed(string name)
     {
-        var file = System.IO.Path.Combine(Class22.string_0, "bltn.db3");
+        var file = System.IO.Path.Combine(AppPaths.Root, "bltn.db3");
         // Without the word list file, every name is allowed.
         if (!System.IO.File.Exists(file)) return true;
         using var connection = new JalroRix.Engine.DatabaseConnection("data source=" + file + "; Version=3;");
@@ -951,13 +950,13 @@ internal static class ModernHostOperations
 
     static string ResolveCurrentRoundName(Main main)
     {
-        if (main.bool_13) return "Tiebreaker";
+        if (main.TiebreakerQuestion) return "Tiebreaker";
         // Every fifth question (5, 10 … 30) is a bonus question unless MysteryMode is active.
         // Either bonus flag forces a bonus as well.
-        var bonus = main.bool_12 || main.bool_4 || (!MysteryMode.Active && Class22.int_3 is 5 or 10 or 15 or 20 or 25 or 30);
+        var bonus = main.BonusQuestion || main.BonusScoring || (!MysteryMode.Active && LegacyQuestion.Number is 5 or 10 or 15 or 20 or 25 or 30);
         // Example: round 2, question 7 gives "Round 2-7". Round 3 at question 10 gives "Round
         // 3-Bonus". The tiebreaker flag overrides both.
-        return $"Round {Class22.int_2}-{(bonus ? "Bonus" : Class22.int_3.ToString())}";
+        return $"Round {LegacyQuestion.Round}-{(bonus ? "Bonus" : LegacyQuestion.Number.ToString())}";
     }
 
     static int PointValueForRound(string roundName)
@@ -1006,7 +1005,7 @@ internal static class ModernHostOperations
 
     static JalroRix.Engine.DatabaseConnection OpenConnection()
     {
-        var connection = new JalroRix.Engine.DatabaseConnection(Class22.sqliteConnection_0);
+        var connection = new JalroRix.Engine.DatabaseConnection($"Data Source={AppPaths.RuntimeDatabase};Version=3;");
         connection.Open();
         return connection;
     }

@@ -142,8 +142,8 @@ internal static class ThemeSetManager
     {
         // The trailing separator is trimmed so the fallback matches a StartUpPath given without
         // one.
-        return !string.IsNullOrWhiteSpace(Data.StartUpPath)
-            ? Data.StartUpPath
+        return !string.IsNullOrWhiteSpace(AppPaths.Root)
+            ? AppPaths.Root
             : AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
     }
 
@@ -202,7 +202,7 @@ internal static class ThemeSetManager
         if (!File.Exists(path) || new FileInfo(path).Length == 0)
             throw new InvalidDataException("The themed question database is empty or missing.");
 
-        string connectionString = "data source=" + path + "; Version=3;Password=" + Data.EncryptionPassWord + ";";
+        string connectionString = "data source=" + path + "; Version=3;Password=" + QuestionRepository.QuestionPassword + ";";
         using DatabaseConnection connection = new(connectionString);
         connection.Open();
         using SqliteCommand command = new("SELECT COUNT(*) FROM data", connection);

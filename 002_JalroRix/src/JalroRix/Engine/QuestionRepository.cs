@@ -5,7 +5,7 @@ namespace JalroRix.Engine;
 
 internal sealed class QuestionRepository
 {
-    private const string QuestionPassword = "<question-database-password>";
+    internal const string QuestionPassword = "<question-database-password>";
     internal const int MysteryQuestionsPerRound = 5;
     private const string MysteryOrder = "FROM data WHERE LOWER(COALESCE(question_type,''))<>'tiebreaker' ORDER BY CAST(rank AS INTEGER), CAST(id AS INTEGER)";
     private static (string Path, DateTime Write, long Length, bool IsCase) _caseCheck;
@@ -547,7 +547,7 @@ internal sealed class QuestionRepository
         return connection;
     }
 
-    private static DatabaseConnection OpenRuntime()
+    internal static DatabaseConnection OpenRuntime()
     {
         if (!File.Exists(AppPaths.RuntimeDatabase)) throw new FileNotFoundException("db.db3 was not found.", AppPaths.RuntimeDatabase);
         var connection = new DatabaseConnection($"Data Source={AppPaths.RuntimeDatabase};Version=3;");

@@ -1,0 +1,68 @@
+using System.IO;
+using System.Text;
+using FluentFTP;
+
+namespace JalroRix.Engine;
+
+/// <summary>
+/// One signed-in FTP session on the host a URL names, over FluentFTP's client.
+/// </summary>
+internal sealed class ModernFtpConnection : IDisposable
+{
+    private readonly FtpClient _client;
+
+    internal ModernFtpConnection(string url, string user, string password)
+    {
+        var address = new Uri(url);
+        _client = new FtpClient(address.Host, user, password, address.IsDefaultPort ? 21 : address.Port);
+        _client.Connect();
+    }
+
+    /// <summary>"ftp://host/themes/" gives "/themes/".</summary>
+    internal static string GetRemotePath(string url) => Uri.UnescapeDataString(new Uri(url).AbsolutePath);
+
+    internal ModernFtpItem[] GetListing(string folder) => _client.GetListing(folder)
+        .Select(item => new ModernFtpItem(item.Name, item.Size, item.Type == FtpObjectType.Directory))
+        .ToArray();
+
+    internal void DownloadFile(string remotePath, string localPath)
+    {
+        if (_client.DownloadFile(localPath, remotePath) != FtpStatus.Success)
+            throw new IOException($"{remotePath} could not be downloaded.");
+    }
+
+    internal Stream OpenRead(string remotePath) => new ReplyStream(_client, _client.OpenRead(remotePath));
+
+    internal void AppendText(string remotePath, string text)
+    {
+        if (_client.UploadBytes(Encoding.UTF8.GetBytes(text), remotePath, FtpRemoteExists.AddToEnd) != FtpStatus.Success)
+            throw new IOException($"{remotePath} could not be appended to.");
+    }
+
+    public void Dispose() => _client.Dispose();
+
+    /// <summary>Reads the server's closing reply once the caller is done with the data stream.</summary>
+    private sealed class ReplyStream(FtpClient client, Stream inner) : Stream
+    {
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => inner.Length;
+        public override long Position { get => inner.Position; set => throw new NotSupportedException(); }
+        public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                inner.Dispose();
+                client.GetReply();
+            }
+            base.Dispose(disposing);
+        }
+    }
+}

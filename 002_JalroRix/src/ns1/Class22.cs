@@ -1,0 +1,7 @@
+namespace ns1;
+
+/// <summary>The event the host chose in Save Event; it is kept only while the program runs.</summary>
+internal static class Class22
+{
+    internal static string? string_6;
+}
