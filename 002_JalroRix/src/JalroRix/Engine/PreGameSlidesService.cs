@@ -7,9 +7,9 @@ internal static class PreGameSlidesService
 {
     private static readonly object LogSync = new();
 
-    private const string FtpRoot = "ftp://trivia-host.example/";
-    private const string FtpUsername = "trivia-host";
-    private const string FtpPassword = "FTP_PASSWORD_PLACEHOLDER";
+    internal const string FtpRoot = "ftp://trivia-host.example/";
+    internal const string FtpUsername = "trivia-host";
+    internal const string FtpPassword = "FTP_PASSWORD_PLACEHOLDER";
     private const string PreGameFolder = "/trivia-host.example/games/New Default Pre-Game Slides/pre-game slides";
     private const int MaximumParallelDownloads = 4;
     private const int MaximumAttemptsPerFile = 3;
