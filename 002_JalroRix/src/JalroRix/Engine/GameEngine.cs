@@ -8,7 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using JaldaTor;
 using JalroRix.New;
+using ns1;
 using New = JalroRix.New;
 
 namespace JalroRix.Engine
