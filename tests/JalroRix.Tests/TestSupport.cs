@@ -48,6 +48,7 @@ public abstract class ProgramFolder : IDisposable
     /// <summary>Writes an RC4-encrypted question database (and, for a case, its mystery_case table).</summary>
     internal static void CreateQuestionDatabase(string path, IEnumerable<Q> rows, params (string Name, string Value)[] caseValues)
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.Delete(path);
         using var connection = new SqliteConnection($"Data Source=file:{path}?cipher=rc4&legacy=1&legacy_page_size=1024;Password={Password};Pooling=False");
         connection.Open();

@@ -31,7 +31,7 @@ internal sealed class ModernFtpConnection : IDisposable
             throw new IOException($"{remotePath} could not be downloaded.");
     }
 
-    internal Stream OpenRead(string remotePath) => new ReplyStream(_client, _client.OpenRead(remotePath));
+    internal Stream OpenRead(string remotePath) => _client.OpenRead(remotePath);
 
     internal void AppendText(string remotePath, string text)
     {
@@ -40,29 +40,4 @@ internal sealed class ModernFtpConnection : IDisposable
     }
 
     public void Dispose() => _client.Dispose();
-
-    /// <summary>Reads the server's closing reply once the caller is done with the data stream.</summary>
-    private sealed class ReplyStream(FtpClient client, Stream inner) : Stream
-    {
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length => inner.Length;
-        public override long Position { get => inner.Position; set => throw new NotSupportedException(); }
-        public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                inner.Dispose();
-                client.GetReply();
-            }
-            base.Dispose(disposing);
-        }
-    }
 }
