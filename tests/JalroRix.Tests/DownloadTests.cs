@@ -38,7 +38,7 @@ public sealed class DownloadTests(FtpServer server) : ProgramFolder
     }
 
     [Fact]
-    public void Case_media_downloads_what_is_missing_keeps_same_size_files_and_reports_files_not_on_the_server()
+    public async Task Case_media_downloads_what_is_missing_keeps_same_size_files_and_reports_files_not_on_the_server()
     {
         InstallActiveGame(MysteryCase(), ("team_sheet", "sheet.pdf"));
         WriteFile(server.PathOf("quiz-host", "images/scene.png"), 100);
@@ -48,7 +48,7 @@ public sealed class DownloadTests(FtpServer server) : ProgramFolder
         WriteFile(Path.Combine(AppPaths.Images, "end.png"), 50);
         var reports = new Reports();
 
-        var result = MediaDownloadService.DownloadRequiredAsync(reports, CancellationToken.None).Result;
+        var result = await MediaDownloadService.DownloadRequiredAsync(reports, CancellationToken.None);
 
         Assert.Equal((2, 2), (result.Required, result.Downloaded));
         Assert.Equal(["/printables / sheet.pdf (not found on server)"], result.Failures);
@@ -59,7 +59,7 @@ public sealed class DownloadTests(FtpServer server) : ProgramFolder
     }
 
     [Fact]
-    public void Pre_game_slides_download_once_and_every_local_slide_is_listed()
+    public async Task Pre_game_slides_download_once_and_every_local_slide_is_listed()
     {
         WriteFile(server.PathOf("trivia-host", SlidesFolder + "/Welcome.png"), 120);
         WriteFile(server.PathOf("trivia-host", SlidesFolder + "/Rules.jpg"), 80);
@@ -67,18 +67,18 @@ public sealed class DownloadTests(FtpServer server) : ProgramFolder
         WriteFile(Path.Combine(AppPaths.PreGameSlides, "Rules.jpg"), 80);
         WriteFile(Path.Combine(AppPaths.PreGameSlides, "Local.png"), 5);
 
-        var first = PreGameSlidesService.DownloadAsync(new Reports(), CancellationToken.None).Result;
+        var first = await PreGameSlidesService.DownloadAsync(new Reports(), CancellationToken.None);
         Assert.Equal((1, 2), (first.Downloaded, first.Available));
         Assert.Equal(["Local.png", "Rules.jpg", "Welcome.png"], first.Files.Select(Path.GetFileName));
         Assert.Equal(120, new FileInfo(Path.Combine(AppPaths.PreGameSlides, "Welcome.png")).Length);
 
-        Assert.Equal(0, PreGameSlidesService.DownloadAsync(new Reports(), CancellationToken.None).Result.Downloaded);
+        Assert.Equal(0, (await PreGameSlidesService.DownloadAsync(new Reports(), CancellationToken.None)).Downloaded);
     }
 
     private string Log => File.ReadAllText(server.PathOf("trivia-host", DownloadAuthorizationLog.RemotePath));
 
     [Fact]
-    public void A_code_the_list_does_not_accept_is_refused_and_logged_on_the_server()
+    public async Task A_code_the_list_does_not_accept_is_refused_and_logged_on_the_server()
     {
         var today = DateTime.Now;
         File.WriteAllLines(server.PathOf("trivia-host", GameDownloadService.AuthorizationList),
@@ -88,20 +88,20 @@ public sealed class DownloadTests(FtpServer server) : ProgramFolder
             $"BADDATE1,{today.DayOfWeek},someday"
         ]);
 
-        string Refusal(string code) => Assert.Throws<AggregateException>(() =>
-            GameDownloadService.DownloadAsync(code, new Reports(), CancellationToken.None).Wait()).InnerException!.Message;
-        Assert.Contains("not recognized", Refusal("NOPE1234"));
+        async Task<string> Refusal(string code) => (await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            GameDownloadService.DownloadAsync(code, new Reports(), CancellationToken.None))).Message;
+        Assert.Contains("not recognized", await Refusal("NOPE1234"));
         Assert.Contains("Code27 User tried to authenticate using a code which did not match. User:  Code: NOPE1234", Log);
-        Assert.Contains("not for today's game", Refusal("WRONGDAY"));
+        Assert.Contains("not for today's game", await Refusal("WRONGDAY"));
         Assert.Contains("Code19 User failed the 'day of week' check.", Log);
-        Assert.Contains("expired", Refusal("EXPIRED1"));
-        Assert.Contains("expired", Refusal("BADDATE1"));
+        Assert.Contains("expired", await Refusal("EXPIRED1"));
+        Assert.Contains("expired", await Refusal("BADDATE1"));
         Assert.Contains("Code12 User failed authentication due to an expired or invalid expiry date. User:  Code: BADDATE1", Log);
         Assert.False(File.Exists(AppPaths.QuestionDatabase));
     }
 
     [Fact]
-    public void An_accepted_code_installs_the_days_game_as_the_active_game_with_its_media()
+    public async Task An_accepted_code_installs_the_days_game_as_the_active_game_with_its_media()
     {
         var today = DateTime.Now;
         File.WriteAllLines(server.PathOf("trivia-host", GameDownloadService.AuthorizationList),
@@ -112,7 +112,7 @@ public sealed class DownloadTests(FtpServer server) : ProgramFolder
         HostPreferencesStore.Current.SelectedHost = "Alex";
         HostPreferencesStore.Current.CurrentThemeSet = "Manor";
 
-        var result = GameDownloadService.DownloadAsync("goodcode", new Reports(), CancellationToken.None).Result;
+        var result = await GameDownloadService.DownloadAsync("goodcode", new Reports(), CancellationToken.None);
 
         Assert.Contains("Downloaded and verified 1 media files.", result.Message);
         Assert.Equal(new GameInventory(17, 4, 2), Questions.InspectInventory(4));

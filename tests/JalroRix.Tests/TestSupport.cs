@@ -155,7 +155,7 @@ public abstract class ProgramFolder : IDisposable
         using var zip = ZipFile.Open(package, ZipArchiveMode.Create);
         if (withDatabase)
         {
-            var database = Path.Combine(Directory.CreateTempSubdirectory().FullName, caseName + ".db3");
+            var database = Path.Combine(Directory.CreateDirectory(Path.Combine(Root, "packing")).FullName, caseName + ".db3");
             CreateQuestionDatabase(database, MysteryCase(), ("team_sheet", "sheet.pdf"));
             zip.CreateEntryFromFile(database, caseName + ".db3");
         }

@@ -250,8 +250,15 @@ namespace JalroRix.Engine
 
             if (!_gameActive)
             {
-                throw new InvalidOperationException(
-                    "No case is loaded. On the Options tab, press Add Case and choose the case file you downloaded.");
+                // A regular game starts with the number of rounds sent as the command's value.
+                if (!int.TryParse(roundsValue, out var rounds))
+                    throw new InvalidOperationException(
+                        "No case is loaded. On the Options tab, press Add Case and choose the case file you downloaded.");
+                _questions.ValidateForNewGame(rounds);
+                _questions.CreateRuntimeRounds(rounds);
+                FinalStandings.Reset();
+                QuestionStatsTracker.ResetSession();
+                _gameActive = true; _resultsQueued = false; _totalRounds = rounds;
             }
 
             if (_questionLoaded && !_questionShown)
