@@ -116,7 +116,7 @@ public sealed class GameEndTests : ProgramFolder
     {
         ShowLive(Questions.SelectQuestion(1, 2, false));
         typeof(QuestionStatsTracker).GetField("_session", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
-        Assert.Equal(LegacyQuestion(), QuestionStatsTracker.GetScoringDetails("Round 1-2"));
+        Assert.Equal(LiveScoring(), QuestionStatsTracker.GetScoringDetails("Round 1-2"));
 
         File.WriteAllText(Path.Combine(Root, "QuestionStats_2024.csv"), "old");
         QuestionStatsTracker.ResetSession();
@@ -129,7 +129,7 @@ public sealed class GameEndTests : ProgramFolder
         Assert.False(File.Exists(Path.Combine(Root, "QuestionStats_2024.csv")));
     }
 
-    private static (string, int) LegacyQuestion() => (JalroRix.New.LegacyQuestion.CorrectLetter, JalroRix.New.LegacyQuestion.PointValue);
+    private static (string, int) LiveScoring() => (JalroRix.New.LegacyQuestion.CorrectLetter, JalroRix.New.LegacyQuestion.PointValue);
 
     [Fact]
     public void The_current_game_is_queued_into_the_results_folder_which_then_blocks_downloads()

@@ -1,4 +1,5 @@
 using JalroRix.Engine;
+using ns1;
 using Xunit;
 
 namespace JalroRix.Tests;
@@ -22,19 +23,13 @@ public sealed class NewGameTests : ProgramFolder
     public void Runtime_rounds_are_five_a_round_with_the_fifth_the_bonus_and_old_results_go()
     {
         Questions.CreateRuntimeRounds(4);
-        ModernHostOperationsBonus("Round 1-1");
+        ModernHostOperations.ApplyBonus(Json(new { RoundName = "Round 1-1", TeamId = AddTeam("Quizzards", 1), BonusScore = 5 }));
         Questions.CreateRuntimeRounds(5);
 
         Assert.Equal(25, RuntimeScalar("SELECT COUNT(*) FROM Rounds"));
         Assert.Equal(5, RuntimeScalar("SELECT COUNT(*) FROM Rounds WHERE RoundName LIKE '%-Bonus'"));
         Assert.Equal(1, RuntimeScalar("SELECT COUNT(*) FROM Rounds WHERE RoundName='Round 5-4' AND RoundNumber=5"));
         Assert.Equal(0, RuntimeScalar("SELECT COUNT(*) FROM Results"));
-    }
-
-    private static void ModernHostOperationsBonus(string round)
-    {
-        var team = AddTeam("Quizzards", 1);
-        ns1.ModernHostOperations.ApplyBonus(Json(new { RoundName = round, TeamId = team, BonusScore = 5 }));
     }
 
     [Fact]

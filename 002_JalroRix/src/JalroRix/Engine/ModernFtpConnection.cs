@@ -14,7 +14,7 @@ internal sealed class ModernFtpConnection : IDisposable
     internal ModernFtpConnection(string url, string user, string password)
     {
         var address = new Uri(url);
-        _client = new FtpClient(address.Host, user, password, address.IsDefaultPort ? 21 : address.Port);
+        _client = new FtpClient(address.Host, user, password, address.Port);
         _client.Connect();
     }
 
