@@ -78,7 +78,7 @@ internal static class GameDownloadService
     /// An unlisted code is unknown; a listed one must be for today's weekday and have an expiry
     /// date that reads and has not passed.
     /// </summary>
-    internal static DownloadAuthorizationOutcome Authorize(IEnumerable<string> list, string code, DateTime today)
+    private static DownloadAuthorizationOutcome Authorize(IEnumerable<string> list, string code, DateTime today)
     {
         var fields = list.Select(line => line.Split(',').Select(field => field.Trim()).ToArray())
             .FirstOrDefault(entry => entry.Length == 3 && string.Equals(entry[0], code.Trim(), StringComparison.OrdinalIgnoreCase));
