@@ -82,6 +82,18 @@ public sealed class NewGameTests : ProgramFolder
     }
 
     [Fact]
+    public void Recovery_reopens_the_questions_shown_after_the_restart_point_not_earlier_ones_of_the_same_day()
+    {
+        // Round 2's questions (ids 6 to 9) shown in order: 6 and 7 before the restart point.
+        foreach (var id in new[] { "6", "7", "8", "9" })
+            Questions.MarkShown(Questions.SelectQuestion(2, 1, false) with { Id = id });
+
+        Questions.PrepareRecovery(4, 2, 3);
+        Assert.Equal(0, QuestionScalar("SELECT COUNT(*) FROM data WHERE used=0 AND id IN (6,7)"));
+        Assert.Equal(2, QuestionScalar("SELECT COUNT(*) FROM data WHERE used=0 AND id IN (8,9)"));
+    }
+
+    [Fact]
     public void The_preview_lists_every_question_by_round_with_both_halves_of_a_dual_image()
     {
         InstallActiveGame(new[]

@@ -109,8 +109,8 @@ internal sealed class QuestionRepository
             if (available < needed)
             {
                 // Reopens only the shortfall, taking the most recently shown questions of the
-                // starting round first. date_used is stored as yyyy-MM-dd, so text order is date
-                // order.
+                // starting round first. date_used is stored as yyyy-MM-dd HH:mm:ss.fffffff, so text
+                // order is the order shown.
                 using var unfinish_round = new SqliteCommand("UPDATE data SET used=0,date_used='' WHERE id IN (SELECT id FROM data WHERE CAST(rank AS INTEGER)=@round AND (question_type='' OR question_type IS NULL) ORDER BY date_used DESC LIMIT @count)", questions, transaction);
                 unfinish_round.Parameters.AddWithValue("@round", startingRound);
                 unfinish_round.Parameters.AddWithValue("@count", needed - available);
@@ -197,8 +197,9 @@ internal sealed class QuestionRepository
     {
         using var questions = OpenQuestions();
         using var command = new SqliteCommand("UPDATE data SET used=1,date_used=@date WHERE id=@id", questions);
-        // Local date only, to the day. PrepareRecovery orders reopening by this value.
-        command.Parameters.AddWithValue("@date", DateTime.Now.ToString("yyyy-MM-dd"));
+        // Local date and time, so questions shown the same day keep their order. PrepareRecovery
+        // orders reopening by this value.
+        command.Parameters.AddWithValue("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture));
         command.Parameters.AddWithValue("@id", question.Id);
         command.ExecuteNonQuery();
     }
