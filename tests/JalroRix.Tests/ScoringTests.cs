@@ -43,11 +43,13 @@ public sealed class ScoringTests : ProgramFolder
     [Fact]
     public void An_earlier_round_is_scored_with_the_letter_and_points_it_was_shown_with()
     {
-        var earlier = ShowLive(Questions.SelectQuestion(2, 1, false));
+        var earlier = ShowLive(Questions.SelectQuestion(2, 1, false) with { PointValue = 12 });
         ShowLive(Questions.SelectQuestion(2, 2, false));
 
         ModernHostOperations.EnterAnswer(Live, Json(new { RoundName = "Round 2-1", TeamId = _first, Answer = earlier.CorrectLetter }));
-        Assert.Equal(10, Row("Round 2-1", _first).RoundScore);
+        ModernHostOperations.EnterVerdict(Live, Json(new { RoundName = "Round 2-1", TeamId = _second }), false);
+        Assert.Equal((12, -12), (Row("Round 2-1", _first).RoundScore, Row("Round 2-1", _second).RoundScore));
+        Assert.Equal(12, ModernHostOperations.CaptureScores(Live, "Round 2-1").PointValue);
         Assert.Equal(earlier.CorrectLetter, ModernHostOperations.CaptureScores(Live, "Round 2-1").CorrectAnswer);
     }
 
@@ -127,7 +129,7 @@ public sealed class ScoringTests : ProgramFolder
     }
 
     [Fact]
-    public void In_round_2_question_4_a_bonus_team_gets_25_on_top_of_its_answer_and_keeps_it_when_cleared()
+    public void In_round_2_question_4_a_bonus_team_gets_25_on_top_of_its_answer_or_verdict_and_keeps_it_when_cleared()
     {
         var question = ShowLive(Questions.SelectQuestion(2, 4, false));
         ModernHostOperations.EnterAnswer(Live, Json(new { RoundName = "Round 2-4", TeamId = _second, Answer = question.CorrectLetter }));
@@ -141,5 +143,7 @@ public sealed class ScoringTests : ProgramFolder
         Assert.Equal((25, false), (Row("Round 2-4", _second).RoundScore, Row("Round 2-4", _second).Entered));
         ModernHostOperations.ApplyRoundTwoQuestionFourTeamBonuses(Live);
         Assert.Equal(25, Row("Round 2-4", _second).RoundScore);
+        ModernHostOperations.EnterVerdict(Live, Json(new { RoundName = "Round 2-4", TeamId = _second }), true);
+        Assert.Equal((35, question.CorrectLetter), (Row("Round 2-4", _second).RoundScore, Row("Round 2-4", _second).Answer));
     }
 }

@@ -369,7 +369,11 @@ internal static class ModernHostOperations
             // store a real letter A–D.
             if (right && answer is not ("A" or "B" or "C" or "D"))
                 throw new InvalidOperationException("The answer to this earlier question is unavailable, so it cannot be rescored here. Use the Bonus / Score Correction tab.");
-            if (ResultExists(connection, roundId, request.TeamId))
+            // A Round 2-4 bonus team's bonus-only row takes the verdict on top of its bonus, as an
+            // answer does in EnterAnswer. Any other existing row blocks a new entry.
+            var bonusOnly = TryGetUnansweredWordBonusResult(connection, roundId, request.TeamId, out var resultId, out var bonusScore)
+                && IsRoundTwoQuestionFourWordBonusTeam(connection, request.RoundName, request.TeamId);
+            if (!bonusOnly && ResultExists(connection, roundId, request.TeamId))
                 throw new InvalidOperationException("A result has already been entered for this team. Use Clear before entering it again.");
 
             var pointValue = Math.Max(0, isCurrentRound ? LegacyQuestion.PointValue : PointValueForRound(request.RoundName));
@@ -377,7 +381,15 @@ internal static class ModernHostOperations
             // -15.
             var score = right ? pointValue : -pointValue;
             var stored = right ? answer : "X";
-            InsertResult(connection, roundId, request.TeamId, score, 0, stored);
+            if (bonusOnly)
+            {
+                using var command = new SqliteCommand("UPDATE Results SET Score=@score, Answer=@answer WHERE ResultID=@id", connection);
+                command.Parameters.AddWithValue("@score", bonusScore + score);
+                command.Parameters.AddWithValue("@answer", stored);
+                command.Parameters.AddWithValue("@id", resultId);
+                command.ExecuteNonQuery();
+            }
+            else InsertResult(connection, roundId, request.TeamId, score, 0, stored);
             QuestionStatsTracker.RecordMultipleChoiceResponse(request.RoundName, request.TeamId, stored, score);
         }
     }
@@ -961,9 +973,12 @@ internal static class ModernHostOperations
 
     static int PointValueForRound(string roundName)
     {
+        // A round shown earlier keeps the points it was shown with, as the score view shows them.
+        var stored = QuestionStatsTracker.GetScoringDetails(roundName).PointValue;
+        if (stored > 0) return stored;
         var match = Regex.Match(roundName, @"Round\s+(\d+)", RegexOptions.IgnoreCase);
-        // Points are five times the round number. "Round 3-2" gives 15. A name without "Round n"
-        // gives 0.
+        // Otherwise points are five times the round number. "Round 3-2" gives 15. A name without
+        // "Round n" gives 0.
         return match.Success && int.TryParse(match.Groups[1].Value, out var round) ? Math.Max(0, round * 5) : 0;
     }
 
