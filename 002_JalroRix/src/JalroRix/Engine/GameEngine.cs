@@ -304,10 +304,10 @@ namespace JalroRix.Engine
             if (roundText is null) return CaptureState();
             var questionText = WpfPromptService.Ask(_owner, "Recover Game", "Question to resume (1-5):", "1");
             if (questionText is null) return CaptureState();
-            if (!int.TryParse(roundsText, out _totalRounds) || !int.TryParse(roundText, out var round) ||
+            if (!int.TryParse(roundsText, out var totalRounds) || !int.TryParse(roundText, out var round) ||
                 !int.TryParse(questionText, out var question))
                 throw new InvalidOperationException("Recovery values must be numbers.");
-            return await RecoverToAsync(_totalRounds, round, question);
+            return await RecoverToAsync(totalRounds, round, question);
         }
 
         internal async Task<HostState> RecoverToAsync(int totalRounds, int round, int question)
@@ -339,9 +339,9 @@ namespace JalroRix.Engine
 
             _mystery = false;
             MysteryMode.Active = false;
+            _questions.PrepareRecovery(totalRounds, round, question);
             _totalRounds = totalRounds;
-            _questions.PrepareRecovery(_totalRounds, round, question);
-            _gameActive = true; _round = round; _questionNumber = question - 1;
+            _gameActive = true; _resultsQueued = false; _round = round; _questionNumber = question - 1;
             _questionLoaded = false; _questionShown = false; _answerShown = false;
             // Final scores count as ready on recovery only when resuming at the last question of
             // the last round and the saved standings are already ready.
