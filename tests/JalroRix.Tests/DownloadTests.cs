@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using JalroRix.Engine;
-using ns1;
 using Xunit;
 
 namespace JalroRix.Tests;

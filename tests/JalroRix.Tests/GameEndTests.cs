@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
 using JalroRix.Engine;
-using ns1;
 using Xunit;
 
 namespace JalroRix.Tests;

@@ -1,5 +1,4 @@
 using JalroRix.Engine;
-using ns1;
 using Xunit;
 
 namespace JalroRix.Tests;

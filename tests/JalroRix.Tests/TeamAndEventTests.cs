@@ -1,6 +1,5 @@
 using JalroRix.Engine;
 using Microsoft.Data.Sqlite;
-using ns1;
 using Xunit;
 
 namespace JalroRix.Tests;

@@ -6,7 +6,6 @@ using System.Text.Json;
 using JalroRix.Engine;
 using JalroRix.New;
 using Microsoft.Data.Sqlite;
-using ns1;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

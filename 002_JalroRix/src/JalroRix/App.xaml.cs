@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using JalroRix.Engine;
-using ns1;
 using Sgme.Licensing.Net10;
 
 namespace JalroRix;

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using ns1;
 
 namespace JalroRix.Engine;
 

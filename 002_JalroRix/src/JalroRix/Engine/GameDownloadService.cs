@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO;
-using ns1;
 
 namespace JalroRix.Engine;
 

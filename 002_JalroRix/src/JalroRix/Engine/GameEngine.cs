@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Threading;
 using JaldaTor;
 using JalroRix.New;
-using ns1;
 using New = JalroRix.New;
 
 namespace JalroRix.Engine

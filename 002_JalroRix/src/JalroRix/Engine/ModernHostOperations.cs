@@ -2,11 +2,10 @@ using System.Data.Common;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.IO;
-using JalroRix.Engine;
 using JalroRix.New;
 using Microsoft.Data.Sqlite;
 
-namespace ns1;
+namespace JalroRix.Engine;
 
 internal static class ModernHostOperations
 {
@@ -48,7 +47,7 @@ internal static class ModernHostOperations
         var state = new TeamsState { Teams = teams.ToArray() };
         // The name list merges the saved name library with the names of existing teams,
         // deduplicated ignoring case.
-        state.TeamNames = NormalizeNames((ns0.Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>())
+        state.TeamNames = NormalizeNames((Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>())
             .Concat(teams.Select(team => team.Name)));
         // Example: a highest number of 7 gives 8. With no teams, or only non-numeric numbers, it
         // gives 1.
@@ -132,8 +131,8 @@ internal static class ModernHostOperations
     {
         EnsureSettingsCollections();
         var name = NormalizeName(value);
-        SaveCollection(ns0.Class26.Settings.team_name_text,
-            NormalizeNames(ns0.Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>())
+        SaveCollection(Class26.Settings.team_name_text,
+            NormalizeNames(Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>())
                 .Where(item => !string.Equals(item, name, StringComparison.OrdinalIgnoreCase))
                 .ToArray());
     }
@@ -148,9 +147,9 @@ internal static class ModernHostOperations
         {
             HostNames = PersistentHostSettings.GetHostNames(),
             EventNames = new[] { EventName },
-            VenueNames = NormalizeNames((ns0.Class26.Settings.venue_name_text?.Cast<string>() ?? Array.Empty<string>())
+            VenueNames = NormalizeNames((Class26.Settings.venue_name_text?.Cast<string>() ?? Array.Empty<string>())
                 .Append(HostPreferencesStore.Current.SelectedVenue ?? string.Empty)),
-            RegionNames = NormalizeNames((ns0.Class26.Settings.region_name_text?.Cast<string>() ?? Array.Empty<string>())
+            RegionNames = NormalizeNames((Class26.Settings.region_name_text?.Cast<string>() ?? Array.Empty<string>())
                 .Append(HostPreferencesStore.Current.SelectedRegion ?? string.Empty)),
             SelectedEvent = EventName,
             SelectedVenue = HostPreferencesStore.Current.SelectedVenue ?? string.Empty,
@@ -183,14 +182,14 @@ internal static class ModernHostOperations
             : IncludeSelected(request.RegionNames, regionName);
         var hosts = IncludeSelected(request.HostNames, hostName);
 
-        SaveCollection(ns0.Class26.Settings.event_name_text, events);
-        SaveCollection(ns0.Class26.Settings.venue_name_text, venues);
-        SaveCollection(ns0.Class26.Settings.region_name_text, regions);
+        SaveCollection(Class26.Settings.event_name_text, events);
+        SaveCollection(Class26.Settings.venue_name_text, venues);
+        SaveCollection(Class26.Settings.region_name_text, regions);
         Class22.string_6 = eventName;
         HostPreferencesStore.Current.SelectedVenue = venueName;
         HostPreferencesStore.Current.SelectedRegion = regionName;
         PersistentHostSettings.SaveHosts(hosts, hostName);
-        ns0.Class26.Settings.Save();
+        Class26.Settings.Save();
     }
     #endregion
 
@@ -906,17 +905,17 @@ internal static class ModernHostOperations
     static void AddTeamNameToLibrary(string name)
     {
         EnsureSettingsCollections();
-        var values = NormalizeNames((ns0.Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>()));
+        var values = NormalizeNames((Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>()));
         values = IncludeSelected(values, name);
-        SaveCollection(ns0.Class26.Settings.team_name_text, values);
+        SaveCollection(Class26.Settings.team_name_text, values);
     }
 
     static void EnsureSettingsCollections()
     {
-        if (ns0.Class26.Settings.event_name_text == null) ns0.Class26.Settings.event_name_text = new System.Collections.Specialized.StringCollection();
-        if (ns0.Class26.Settings.venue_name_text == null) ns0.Class26.Settings.venue_name_text = new System.Collections.Specialized.StringCollection();
-        if (ns0.Class26.Settings.region_name_text == null) ns0.Class26.Settings.region_name_text = new System.Collections.Specialized.StringCollection();
-        if (ns0.Class26.Settings.team_name_text == null) ns0.Class26.Settings.team_name_text = new System.Collections.Specialized.StringCollection();
+        if (Class26.Settings.event_name_text == null) Class26.Settings.event_name_text = new System.Collections.Specialized.StringCollection();
+        if (Class26.Settings.venue_name_text == null) Class26.Settings.venue_name_text = new System.Collections.Specialized.StringCollection();
+        if (Class26.Settings.region_name_text == null) Class26.Settings.region_name_text = new System.Collections.Specialized.StringCollection();
+        if (Class26.Settings.team_name_text == null) Class26.Settings.team_name_text = new System.Collections.Specialized.StringCollection();
     }
 
     /// <summary>
@@ -928,7 +927,7 @@ internal static class ModernHostOperations
         if (collection == null) return;
         collection.Clear();
         collection.AddRange(NormalizeNames(values));
-        ns0.Class26.Settings.Save();
+        Class26.Settings.Save();
     }
 
     static string[] IncludeSelected(IEnumerable<string> values, string selected) =>

@@ -1,9 +1,8 @@
 using System.Data.Common;
 using System.IO;
-using JalroRix.Engine;
 using Microsoft.Data.Sqlite;
 
-namespace ns1;
+namespace JalroRix.Engine;
 
 internal static class ThemeSetManager
 {

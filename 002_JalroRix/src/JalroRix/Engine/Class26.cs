@@ -1,7 +1,6 @@
 using System.Collections.Specialized;
-using JalroRix.Engine;
 
-namespace ns0;
+namespace JalroRix.Engine;
 
 /// <summary>The name lists of the team and event screens, kept in the host preferences.</summary>
 internal static class Class26
