@@ -31,7 +31,7 @@ public abstract class ProgramFolder : IDisposable
         FirstRunDatabaseSetup.Ensure(Root);
         ReloadPreferences();
         MysteryMode.Active = false;
-        Class22.string_6 = null;
+        EventSelection.SelectedEvent = null;
         LegacyQuestion.PointValue = LegacyQuestion.Round = LegacyQuestion.Number = 0;
         LegacyQuestion.CorrectLetter = string.Empty;
     }

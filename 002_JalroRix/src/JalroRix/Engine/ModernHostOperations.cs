@@ -47,12 +47,12 @@ internal static class ModernHostOperations
         var state = new TeamsState { Teams = teams.ToArray() };
         // The name list merges the saved name library with the names of existing teams,
         // deduplicated ignoring case.
-        state.TeamNames = NormalizeNames((Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>())
+        state.TeamNames = NormalizeNames((NameLibrary.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>())
             .Concat(teams.Select(team => team.Name)));
         // Example: a highest number of 7 gives 8. With no teams, or only non-numeric numbers, it
         // gives 1.
         state.NextTeamNumber = Math.Max(1, max + 1);
-        state.EventVenueReady = !string.IsNullOrWhiteSpace(Class22.string_6) && !string.IsNullOrWhiteSpace(HostPreferencesStore.Current.SelectedVenue);
+        state.EventVenueReady = !string.IsNullOrWhiteSpace(EventSelection.SelectedEvent) && !string.IsNullOrWhiteSpace(HostPreferencesStore.Current.SelectedVenue);
         return state;
     }
 
@@ -131,8 +131,8 @@ internal static class ModernHostOperations
     {
         EnsureSettingsCollections();
         var name = NormalizeName(value);
-        SaveCollection(Class26.Settings.team_name_text,
-            NormalizeNames(Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>())
+        SaveCollection(NameLibrary.Settings.team_name_text,
+            NormalizeNames(NameLibrary.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>())
                 .Where(item => !string.Equals(item, name, StringComparison.OrdinalIgnoreCase))
                 .ToArray());
     }
@@ -147,9 +147,9 @@ internal static class ModernHostOperations
         {
             HostNames = PersistentHostSettings.GetHostNames(),
             EventNames = new[] { EventName },
-            VenueNames = NormalizeNames((Class26.Settings.venue_name_text?.Cast<string>() ?? Array.Empty<string>())
+            VenueNames = NormalizeNames((NameLibrary.Settings.venue_name_text?.Cast<string>() ?? Array.Empty<string>())
                 .Append(HostPreferencesStore.Current.SelectedVenue ?? string.Empty)),
-            RegionNames = NormalizeNames((Class26.Settings.region_name_text?.Cast<string>() ?? Array.Empty<string>())
+            RegionNames = NormalizeNames((NameLibrary.Settings.region_name_text?.Cast<string>() ?? Array.Empty<string>())
                 .Append(HostPreferencesStore.Current.SelectedRegion ?? string.Empty)),
             SelectedEvent = EventName,
             SelectedVenue = HostPreferencesStore.Current.SelectedVenue ?? string.Empty,
@@ -182,14 +182,14 @@ internal static class ModernHostOperations
             : IncludeSelected(request.RegionNames, regionName);
         var hosts = IncludeSelected(request.HostNames, hostName);
 
-        SaveCollection(Class26.Settings.event_name_text, events);
-        SaveCollection(Class26.Settings.venue_name_text, venues);
-        SaveCollection(Class26.Settings.region_name_text, regions);
-        Class22.string_6 = eventName;
+        SaveCollection(NameLibrary.Settings.event_name_text, events);
+        SaveCollection(NameLibrary.Settings.venue_name_text, venues);
+        SaveCollection(NameLibrary.Settings.region_name_text, regions);
+        EventSelection.SelectedEvent = eventName;
         HostPreferencesStore.Current.SelectedVenue = venueName;
         HostPreferencesStore.Current.SelectedRegion = regionName;
         PersistentHostSettings.SaveHosts(hosts, hostName);
-        Class26.Settings.Save();
+        NameLibrary.Settings.Save();
     }
     #endregion
 
@@ -905,17 +905,17 @@ internal static class ModernHostOperations
     static void AddTeamNameToLibrary(string name)
     {
         EnsureSettingsCollections();
-        var values = NormalizeNames((Class26.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>()));
+        var values = NormalizeNames((NameLibrary.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>()));
         values = IncludeSelected(values, name);
-        SaveCollection(Class26.Settings.team_name_text, values);
+        SaveCollection(NameLibrary.Settings.team_name_text, values);
     }
 
     static void EnsureSettingsCollections()
     {
-        if (Class26.Settings.event_name_text == null) Class26.Settings.event_name_text = new System.Collections.Specialized.StringCollection();
-        if (Class26.Settings.venue_name_text == null) Class26.Settings.venue_name_text = new System.Collections.Specialized.StringCollection();
-        if (Class26.Settings.region_name_text == null) Class26.Settings.region_name_text = new System.Collections.Specialized.StringCollection();
-        if (Class26.Settings.team_name_text == null) Class26.Settings.team_name_text = new System.Collections.Specialized.StringCollection();
+        if (NameLibrary.Settings.event_name_text == null) NameLibrary.Settings.event_name_text = new System.Collections.Specialized.StringCollection();
+        if (NameLibrary.Settings.venue_name_text == null) NameLibrary.Settings.venue_name_text = new System.Collections.Specialized.StringCollection();
+        if (NameLibrary.Settings.region_name_text == null) NameLibrary.Settings.region_name_text = new System.Collections.Specialized.StringCollection();
+        if (NameLibrary.Settings.team_name_text == null) NameLibrary.Settings.team_name_text = new System.Collections.Specialized.StringCollection();
     }
 
     /// <summary>
@@ -927,7 +927,7 @@ internal static class ModernHostOperations
         if (collection == null) return;
         collection.Clear();
         collection.AddRange(NormalizeNames(values));
-        Class26.Settings.Save();
+        NameLibrary.Settings.Save();
     }
 
     static string[] IncludeSelected(IEnumerable<string> values, string selected) =>

@@ -3,7 +3,7 @@ using System.Collections.Specialized;
 namespace JalroRix.Engine;
 
 /// <summary>The name lists of the team and event screens, kept in the host preferences.</summary>
-internal static class Class26
+internal static class NameLibrary
 {
     private static HostNameSettings? _settings;
 

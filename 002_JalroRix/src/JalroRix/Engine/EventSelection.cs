@@ -1,7 +1,7 @@
 namespace JalroRix.Engine;
 
 /// <summary>The event the host chose in Save Event; it is kept only while the program runs.</summary>
-internal static class Class22
+internal static class EventSelection
 {
-    internal static string? string_6;
+    internal static string? SelectedEvent;
 }
