@@ -1,4 +1,4 @@
-using System.Data.Common;
+using System.Collections.Specialized;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.IO;
@@ -232,8 +232,8 @@ internal static class ModernHostOperations
         if (!isCurrentRound)
         {
             var scoring = QuestionStatsTracker.GetScoringDetails(selected);
-            correctAnswer = scoring.Item1;
-            storedPointValue = scoring.Item2;
+            correctAnswer = scoring.CorrectLetter;
+            storedPointValue = scoring.PointValue;
         }
         else
         {
@@ -265,13 +265,10 @@ internal static class ModernHostOperations
         {
             foreach (var team in teams)
             {
-                var teamId = team.Id;
-                var teamName = team.Name;
-                var teamNumber = team.Number;
-                var row = ReadScoreRow(connection, teamId, roundId, isRoundTwoQuestionFour);
-                row.TeamId = teamId;
-                row.TeamName = teamName;
-                row.TeamNumber = teamNumber;
+                var row = ReadScoreRow(connection, team.Id, roundId, isRoundTwoQuestionFour);
+                row.TeamId = team.Id;
+                row.TeamName = team.Name;
+                row.TeamNumber = team.Number;
                 row.AnswerCorrect = row.Entered && IsCreditedAnswer(row, isRoundTwoQuestionFour);
                 rows.Add(row);
             }
@@ -313,7 +310,7 @@ internal static class ModernHostOperations
             var isCurrentRound = string.Equals(request.RoundName, ResolveCurrentRoundName(main), StringComparison.OrdinalIgnoreCase);
             var correctAnswer = isCurrentRound
                 ? LegacyQuestion.CorrectLetter ?? string.Empty
-                : QuestionStatsTracker.GetScoringDetails(request.RoundName).Item1;
+                : QuestionStatsTracker.GetScoringDetails(request.RoundName).CorrectLetter;
             // When no answer was stored, it is inferred from earlier credited results for this
             // round. If that also finds nothing, rescoring is refused.
             if (string.IsNullOrWhiteSpace(correctAnswer))
@@ -359,7 +356,7 @@ internal static class ModernHostOperations
             var isCurrentRound = string.Equals(request.RoundName, ResolveCurrentRoundName(main), StringComparison.OrdinalIgnoreCase);
             var storedAnswer = (isCurrentRound
                 ? LegacyQuestion.CorrectLetter ?? string.Empty
-                : QuestionStatsTracker.GetScoringDetails(request.RoundName).Item1)
+                : QuestionStatsTracker.GetScoringDetails(request.RoundName).CorrectLetter)
                 .Trim().ToUpperInvariant();
             var answer = storedAnswer;
             if (string.IsNullOrWhiteSpace(answer))
@@ -450,7 +447,7 @@ internal static class ModernHostOperations
     /// team's actual answered scoring.  The idempotency table keeps repeated result polls from
     /// awarding the same bonus twice.
     /// </summary>
-    static void ApplyRoundTwoQuestionFourTeamBonus(JalroRix.Engine.DatabaseConnection connection, SqliteTransaction transaction, string roundId, string teamId)
+    static void ApplyRoundTwoQuestionFourTeamBonus(DatabaseConnection connection, SqliteTransaction transaction, string roundId, string teamId)
     {
         // The marker table is created inside the caller's transaction. Its key (BonusKey, RoundID,
         // TeamID) allows one marker per team per round for this bonus.
@@ -710,7 +707,7 @@ internal static class ModernHostOperations
         }
     }
 
-    static ScoreRow ReadScoreRow(JalroRix.Engine.DatabaseConnection connection, string teamId, string roundId, bool isRoundTwoQuestionFour)
+    static ScoreRow ReadScoreRow(DatabaseConnection connection, string teamId, string roundId, bool isRoundTwoQuestionFour)
     {
         var row = new ScoreRow();
         using (var result = new SqliteCommand("SELECT Score, Joker, Answer FROM Results WHERE TeamID=@team AND RoundID=@round LIMIT 1", connection))
@@ -755,7 +752,7 @@ internal static class ModernHostOperations
             points -= 25;
         return points > 0;
     }
-    static string InferCorrectAnswer(JalroRix.Engine.DatabaseConnection connection, string roundId, string roundName)
+    static string InferCorrectAnswer(DatabaseConnection connection, string roundId, string roundName)
     {
         var answered = new List<(string TeamId, string Answer, int Score)>();
         using (var command = new SqliteCommand("SELECT TeamID, Answer, Score FROM Results WHERE RoundID=@round AND COALESCE(Answer, '')<>''", connection))
@@ -810,10 +807,10 @@ internal static class ModernHostOperations
 
     static bool IsTeamNameAllowed(string name)
     {
-        var file = System.IO.Path.Combine(AppPaths.Root, "bltn.db3");
+        var file = Path.Combine(AppPaths.Root, "bltn.db3");
         // Without the word list file, every name is allowed.
-        if (!System.IO.File.Exists(file)) return true;
-        using var connection = new JalroRix.Engine.DatabaseConnection("data source=" + file + "; Version=3;");
+        if (!File.Exists(file)) return true;
+        using var connection = new DatabaseConnection("data source=" + file + "; Version=3;");
         connection.Open();
         using var command = new SqliteCommand("SELECT word FROM Data", connection);
         using var reader = command.ExecuteReader();
@@ -864,7 +861,7 @@ internal static class ModernHostOperations
         command.ExecuteNonQuery();
     }
 
-    static bool TryGetUnansweredWordBonusResult(JalroRix.Engine.DatabaseConnection connection, string roundId, string teamId, out string resultId, out int score)
+    static bool TryGetUnansweredWordBonusResult(DatabaseConnection connection, string roundId, string teamId, out string resultId, out int score)
     {
         resultId = string.Empty;
         score = 0;
@@ -879,7 +876,7 @@ internal static class ModernHostOperations
         return !string.IsNullOrWhiteSpace(resultId);
     }
 
-    static bool IsRoundTwoQuestionFourWordBonusTeam(JalroRix.Engine.DatabaseConnection connection, string roundName, string teamId)
+    static bool IsRoundTwoQuestionFourWordBonusTeam(DatabaseConnection connection, string roundName, string teamId)
     {
         // Only the exact name "Round 2-4" (case-insensitive) qualifies here. Other spellings
         // accepted by IsRoundTwoQuestionFour return false.
@@ -890,7 +887,7 @@ internal static class ModernHostOperations
         return Convert.ToInt32(command.ExecuteScalar()) > 0;
     }
 
-    static bool ColumnExists(JalroRix.Engine.DatabaseConnection connection, string tableName, string columnName)
+    static bool ColumnExists(DatabaseConnection connection, string tableName, string columnName)
     {
         using var command = new SqliteCommand("PRAGMA table_info(" + tableName + ")", connection);
         using var reader = command.ExecuteReader();
@@ -905,24 +902,24 @@ internal static class ModernHostOperations
     static void AddTeamNameToLibrary(string name)
     {
         EnsureSettingsCollections();
-        var values = NormalizeNames((NameLibrary.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>()));
+        var values = NormalizeNames(NameLibrary.Settings.team_name_text?.Cast<string>() ?? Array.Empty<string>());
         values = IncludeSelected(values, name);
         SaveCollection(NameLibrary.Settings.team_name_text, values);
     }
 
     static void EnsureSettingsCollections()
     {
-        if (NameLibrary.Settings.event_name_text == null) NameLibrary.Settings.event_name_text = new System.Collections.Specialized.StringCollection();
-        if (NameLibrary.Settings.venue_name_text == null) NameLibrary.Settings.venue_name_text = new System.Collections.Specialized.StringCollection();
-        if (NameLibrary.Settings.region_name_text == null) NameLibrary.Settings.region_name_text = new System.Collections.Specialized.StringCollection();
-        if (NameLibrary.Settings.team_name_text == null) NameLibrary.Settings.team_name_text = new System.Collections.Specialized.StringCollection();
+        if (NameLibrary.Settings.event_name_text == null) NameLibrary.Settings.event_name_text = new StringCollection();
+        if (NameLibrary.Settings.venue_name_text == null) NameLibrary.Settings.venue_name_text = new StringCollection();
+        if (NameLibrary.Settings.region_name_text == null) NameLibrary.Settings.region_name_text = new StringCollection();
+        if (NameLibrary.Settings.team_name_text == null) NameLibrary.Settings.team_name_text = new StringCollection();
     }
 
     /// <summary>
     /// The collection is replaced in place with the normalized values and saved at once. A null
     /// collection is left untouched.
     /// </summary>
-    static void SaveCollection(System.Collections.Specialized.StringCollection? collection, IEnumerable<string> values)
+    static void SaveCollection(StringCollection? collection, IEnumerable<string> values)
     {
         if (collection == null) return;
         collection.Clear();
@@ -996,7 +993,7 @@ internal static class ModernHostOperations
         return id;
     }
 
-    static bool ResultExists(JalroRix.Engine.DatabaseConnection connection, string roundId, string teamId)
+    static bool ResultExists(DatabaseConnection connection, string roundId, string teamId)
     {
         using var command = new SqliteCommand("SELECT COUNT(*) FROM Results WHERE RoundID=@round AND TeamID=@team", connection);
         command.Parameters.AddWithValue("@round", roundId);
@@ -1004,7 +1001,7 @@ internal static class ModernHostOperations
         return Convert.ToInt32(command.ExecuteScalar()) > 0;
     }
 
-    static void InsertResult(JalroRix.Engine.DatabaseConnection connection, string roundId, string teamId, int score, int joker, string answer)
+    static void InsertResult(DatabaseConnection connection, string roundId, string teamId, int score, int joker, string answer)
     {
         // LastScore is always written as 999 for new results.
         using var command = new SqliteCommand("INSERT INTO Results (ResultID, RoundID, TeamID, Score, Joker, LastScore, Answer) VALUES (@id, @round, @team, @score, @joker, 999, @answer)", connection);
@@ -1017,9 +1014,9 @@ internal static class ModernHostOperations
         command.ExecuteNonQuery();
     }
 
-    static JalroRix.Engine.DatabaseConnection OpenConnection()
+    static DatabaseConnection OpenConnection()
     {
-        var connection = new JalroRix.Engine.DatabaseConnection($"Data Source={AppPaths.RuntimeDatabase};Version=3;");
+        var connection = new DatabaseConnection($"Data Source={AppPaths.RuntimeDatabase};Version=3;");
         connection.Open();
         return connection;
     }

@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.IO;
 using Microsoft.Data.Sqlite;
 
@@ -139,7 +138,7 @@ internal static class ThemeSetManager
 
     private static string GetBaseFolder()
     {
-        // The trailing separator is trimmed so the fallback matches a StartUpPath given without
+        // The trailing separator is trimmed so the fallback matches a Root given without
         // one.
         return !string.IsNullOrWhiteSpace(AppPaths.Root)
             ? AppPaths.Root
