@@ -169,7 +169,7 @@ internal sealed class QuestionRepository
             var correct_index = Array.FindIndex(shuffled, item => item.Item2);
             letter = ((char)('A' + correct_index)).ToString();
         }
-        var (image_path, image_path_2) = ResolveRuntimeImagePaths(Text(reader, "image_name"));
+        var (image_path, answer_image_path) = ResolveRuntimeImagePaths(Text(reader, "image_name"));
 
         // Points are round * 5 and 0 for a tiebreaker, so a round 3 question is worth 15.
         return new GameQuestion(
@@ -182,7 +182,7 @@ internal sealed class QuestionRepository
             Text(reader, "notes"),
             Text(reader, "fun_fact"),
             image_path,
-            image_path_2,
+            answer_image_path,
             ResolveMedia(AppPaths.Video, Text(reader, "video_name")),
             ResolveMedia(AppPaths.Audio, Text(reader, "mp3_name")),
             open,
@@ -396,7 +396,7 @@ internal sealed class QuestionRepository
         var kinds = new List<string>();
         var texts = new List<string>();
         using (var questions = OpenQuestions())
-        using (var command = new SqliteCommand("SELECT question_type,question FROM data WHERE LOWER(COALESCE(question_type,''))<>'tiebreaker' ORDER BY CAST(rank AS INTEGER), CAST(id AS INTEGER)", questions))
+        using (var command = new SqliteCommand("SELECT question_type,question " + MysteryOrder, questions))
         using (var reader = command.ExecuteReader())
             while (reader.Read())
             {
@@ -429,11 +429,11 @@ internal sealed class QuestionRepository
                 if (question < trivia_questions) throw new InvalidOperationException("This case file is incomplete: an accusation question comes before the last trivia round.");
                 steps.Add(new(kind, trivia_rounds + 1, ++accusation, "")); continue;
             }
-            var number = question % 5 + 1;
+            var number = question % MysteryQuestionsPerRound + 1;
             // Within each block of five trivia steps, the fifth must be evidence and the others
             // must not be. For example, question = 6 is round 2, number 2.
-            if ((kind == "evidence") != (number == 5)) throw new InvalidOperationException($"This case file is incomplete: check round {question / 5 + 1}, question {number}.");
-            steps.Add(new(kind, question / 5 + 1, number, ""));
+            if ((kind == "evidence") != (number == MysteryQuestionsPerRound)) throw new InvalidOperationException($"This case file is incomplete: check round {question / MysteryQuestionsPerRound + 1}, question {number}.");
+            steps.Add(new(kind, question / MysteryQuestionsPerRound + 1, number, ""));
             question++;
         }
         return steps;
@@ -487,22 +487,22 @@ internal sealed class QuestionRepository
     {
         var step = steps[index];
         using var questions = OpenQuestions();
-        // The index is a position in the list MysterySteps built. This filter and ORDER BY must
-        // match that query exactly, or steps and rows fall out of line.
-        using var command = new SqliteCommand("SELECT * FROM data WHERE LOWER(COALESCE(question_type,''))<>'tiebreaker' ORDER BY CAST(rank AS INTEGER), CAST(id AS INTEGER) LIMIT 1 OFFSET @offset", questions);
+        // The index is a position in the list MysterySteps built. Both queries use MysteryOrder,
+        // so steps and rows stay in line.
+        using var command = new SqliteCommand("SELECT * " + MysteryOrder + " LIMIT 1 OFFSET @offset", questions);
         command.Parameters.AddWithValue("@offset", index);
         using var reader = command.ExecuteReader();
         if (!reader.Read()) throw new InvalidOperationException("The case has no more steps.");
-        var (image, image_2) = ResolveRuntimeImagePaths(Text(reader, "image_name"));
+        var (image, answer_image) = ResolveRuntimeImagePaths(Text(reader, "image_name"));
         var video = ResolveMedia(AppPaths.Video, Text(reader, "video_name"));
         var audio = ResolveMedia(AppPaths.Audio, Text(reader, "mp3_name"));
-        if (step.Kind == "screen") return new(Text(reader, "id"), Text(reader, "question"), Text(reader, "category"), new[] { "", "", "", "" }, "", "", Text(reader, "notes"), "", image, image_2, video, audio, false, false, step.Round, 0, 0, step.Kind);
+        if (step.Kind == "screen") return new(Text(reader, "id"), Text(reader, "question"), Text(reader, "category"), new[] { "", "", "", "" }, "", "", Text(reader, "notes"), "", image, answer_image, video, audio, false, false, step.Round, 0, 0, step.Kind);
         if (step.Kind == "evidence")
         {
             var answer = Text(reader, "a4");
             if (string.IsNullOrWhiteSpace(answer)) throw new InvalidOperationException("An Evidence Question in this case has no answer.");
             return new(Text(reader, "id"), Text(reader, "question"), Text(reader, "category"), [],
-                answer, "Bonus", Text(reader, "notes"), Text(reader, "fun_fact"), image, image_2, video, audio,
+                answer, "Bonus", Text(reader, "notes"), Text(reader, "fun_fact"), image, answer_image, video, audio,
                 true, false, step.Round, step.Number, step.Round * 5, step.Kind);
         }
         var letter = Text(reader, "answer_letter").ToUpperInvariant();
@@ -533,7 +533,7 @@ internal sealed class QuestionRepository
                 answers_display[slot] = slot == correct_slot ? correct : wrong[next++];
         }
         return new(Text(reader, "id"), Text(reader, "question"), Text(reader, "category"), answers_display,
-            correct, ((char)('A' + correct_slot)).ToString(), Text(reader, "notes"), Text(reader, "fun_fact"), image, image_2, video, audio,
+            correct, ((char)('A' + correct_slot)).ToString(), Text(reader, "notes"), Text(reader, "fun_fact"), image, answer_image, video, audio,
             false, false, step.Round, step.Number, step.Round * 5, step.Kind);
     }
 
