@@ -1155,7 +1155,7 @@ namespace JalroRix.Engine
         private string TimerText()
         {
             // With the timer stopped, the display shows "00:00".
-            if (!_timerRunning) return _questionShown ? "00:00" : "00:00";
+            if (!_timerRunning) return "00:00";
             // Remaining time is rounded up to whole seconds and never goes below zero. For
             // example, 4.2 s shows as "00:05" and 75 s shows as "01:15".
             var remaining = Math.Max(0, (int)Math.Ceiling((_timerEnds - DateTime.UtcNow).TotalSeconds));
@@ -1276,7 +1276,7 @@ namespace JalroRix.Engine
         /// <summary>
         /// Previous wraps around, so going back from the first track plays the last one.
         /// </summary>
-        private HostState MusicPrevious() { if (_musicPlaylist.Count > 0) { _musicIndex = ((_musicIndex <= 0 ? _musicPlaylist.Count : _musicIndex) - 1); MusicPlay(); } return CaptureMusicState(); }
+        private HostState MusicPrevious() { if (_musicPlaylist.Count > 0) { _musicIndex = (_musicIndex <= 0 ? _musicPlaylist.Count : _musicIndex) - 1; MusicPlay(); } return CaptureMusicState(); }
         private HostState MusicNext() { AdvanceMusicAfterEnd(); return CaptureMusicState(); }
         private void AdvanceMusicAfterEnd()
         {

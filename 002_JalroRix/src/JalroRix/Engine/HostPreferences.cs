@@ -13,7 +13,7 @@ internal sealed class HostPreferences
     public int QuestionLengthSeconds { get; set; } = 210;
     public int ScoreboardTeamsPerPage { get; set; } = 7;
     public bool ShowAnswerPercentages { get; set; } = true;
-    public string QuestionMediaFade { get; set; } = "Fade start & end";
+    public string QuestionMediaFade { get; set; } = QuestionFadePolicy.FadeStartAndEnd;
     public string MusicFolder { get; set; } = string.Empty;
     public int MusicVolume { get; set; } = 50;
     public bool RepeatQuestionMusic { get; set; } = true;

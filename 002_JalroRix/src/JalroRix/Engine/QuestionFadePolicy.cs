@@ -25,13 +25,11 @@ internal static class QuestionFadePolicy
 
     internal static bool HasFadeIn(string? value)
     {
-        string normalized = Normalize(value);
-        return normalized is FadeStart or FadeStartAndEnd;
+        return Normalize(value) is FadeStart or FadeStartAndEnd;
     }
 
     internal static bool HasFadeOut(string? value)
     {
-        string normalized = Normalize(value);
-        return normalized is FadeEnd or FadeStartAndEnd;
+        return Normalize(value) is FadeEnd or FadeStartAndEnd;
     }
 }
